@@ -7,6 +7,13 @@ namespace _05_AddMeta
 {
     class Program
     {
+        static string RETRO_WORK = Environment.GetEnvironmentVariable("RETRO_WORK") ?? "G:\\Retro-Work";
+        static string PDFTK = Environment.GetEnvironmentVariable("PDFTK") ?? "C:\\Program Files (x86)\\PDFtk Server\\bin\\pdftk.exe";
+        static string GS = Environment.GetEnvironmentVariable("GS") ?? "c:\\Program Files\\gs\\gs9.27\\bin\\gswin64c.exe";
+        static string IVIEW = Environment.GetEnvironmentVariable("IVIEW") ?? "c:\\Program Files (x86)\\IrfanView\\i_view32.exe";
+        static string CONVERT = Environment.GetEnvironmentVariable("CONVERT") ?? "C:\\Program Files\\ImageMagick-6.9.3-Q16\\convert.exe";
+        static string TRANSMISSION_CREATE = Environment.GetEnvironmentVariable("TRANSMISSION_CREATE") ?? "C:\\Program Files\\Transmission\\transmission-create.exe";
+
         static void Main(string[] args)
         {
             if (args.Length != 0)
@@ -55,8 +62,8 @@ namespace _05_AddMeta
         public static void add_meta_to_file(string filename,string outname)
         {
             ProcessStartInfo start = new ProcessStartInfo();
-            start.FileName = "pdftk.exe";
-            start.Arguments = "\"" + filename + "\" update_info " + "G:\\Retro-Work\\metadata.txt" + " output \"" + outname + "\"";
+            start.FileName = PDFTK;
+            start.Arguments = "\"" + filename + "\" update_info " + Path.Combine(RETRO_WORK, "metadata.txt") + " output \"" + outname + "\"";
             start.UseShellExecute = false; // Do not use OS shell
             start.CreateNoWindow = true; // We don't need new window
             start.RedirectStandardError = true;
@@ -79,8 +86,8 @@ namespace _05_AddMeta
             // The output pattern "_%04d" numbers pages with four digits, 1 to 9999, so names sort
             // in page order. Each PDF writes into its own folder, so the parallel runs never share
             // file names.
-            string args = "-q -dNOPAUSE -r600 -sDEVICE=tiff24nc -sCompression=lzw" + " -sOutputFile=\"" + outdir + "\\_%04d.tif" + "\" \"" + filename + "\" -c quit";
-            ProcessStartInfo start = new ProcessStartInfo() { FileName = "c:\\Program Files\\gs\\gs9.27\\bin\\gswin64c.exe", Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+            string args = "-q -dNOPAUSE -r600 -sDEVICE=tiff24nc -sCompression=lzw" + " -sOutputFile=\"" + Path.Combine(outdir, "_%04d.tif") + "\" \"" + filename + "\" -c quit";
+            ProcessStartInfo start = new ProcessStartInfo() { FileName = GS, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             using (Process process = new Process())
             {
 
@@ -100,7 +107,7 @@ namespace _05_AddMeta
         /// </summary>
         private static void add_meta_to_pdfs()
         {
-            string[] files = Directory.GetFiles("G:\\Retro-Work\\Manual\\New folder\\", "*_recognized.pdf");
+            string[] files = Directory.GetFiles(Path.Combine(RETRO_WORK, "Manual", "New folder"), "*_recognized.pdf");
 
             // Process the list of files found in the directory.
             Parallel.ForEach(files, (file) =>
@@ -109,29 +116,29 @@ namespace _05_AddMeta
                 // occurrence. "book_recognized.pdf" becomes "book.pdf" in ToTorrent.
                 string filename = Path.GetFileNameWithoutExtension(file.Replace("_recognized", ""));
 
-                string outdir = "G:\\Retro-Work\\Manual\\New folder\\ToTorrent\\";
-                add_meta_to_file(file, outdir + filename + ".pdf");
+                string outdir = Path.Combine(RETRO_WORK, "Manual", "New folder", "ToTorrent");
+                add_meta_to_file(file, Path.Combine(outdir, filename + ".pdf"));
             });
         }
 
         private static void extract_pages_from_pdfs()
         {
-            string[] files = Directory.GetFiles("G:\\Retro-Work\\Manual\\PDF-Extract\\", "*.pdf");
+            string[] files = Directory.GetFiles(Path.Combine(RETRO_WORK, "Manual", "PDF-Extract"), "*.pdf");
 
             // Process the list of files found in the directory.
             Parallel.ForEach(files, (file) =>
             {
-                string outdir = "G:\\Retro-Work\\Manual\\PDF-Extract\\";
+                string outdir = Path.Combine(RETRO_WORK, "Manual", "PDF-Extract");
                 string filename = Path.GetFileNameWithoutExtension(file);
 
                 // Existing folders are reused, and files with the same page numbers are
                 // overwritten.
-                if (!Directory.Exists(outdir + filename + "\\"))
+                if (!Directory.Exists(Path.Combine(outdir, filename)))
                 {
-                    DirectoryInfo di_out = Directory.CreateDirectory(outdir + filename);
+                    DirectoryInfo di_out = Directory.CreateDirectory(Path.Combine(outdir, filename));
                 }
 
-                extract_images_from_pdf(file, outdir + filename);
+                extract_images_from_pdf(file, Path.Combine(outdir, filename));
             });
         }
 
@@ -140,12 +147,12 @@ namespace _05_AddMeta
         /// </summary>
         private static void g4compress()
         {
-            string[] dirs = Directory.GetDirectories("G:\\Retro-Work\\Manual\\New folder\\work\\");
+            string[] dirs = Directory.GetDirectories(Path.Combine(RETRO_WORK, "Manual", "New folder", "work"));
 
             // Process the list of directors found in the directory.
             foreach (string dir in dirs)
             {
-                string gout = dir + "\\g4out";
+                string gout = Path.Combine(dir, "g4out");
                 if (!Directory.Exists(gout))
                 {
                     DirectoryInfo di_out = Directory.CreateDirectory(gout);
@@ -166,8 +173,8 @@ namespace _05_AddMeta
                 string filename = Path.GetFileName(file);
                 // /tifc=4 selects CCITT Group 4, a bilevel compression. The output keeps the same
                 // file name under g4out.
-                string args = "\"" + file + "\" /tifc=4 /convert=\"" + dir + "\\g4out\\" + filename + "\"";
-                ProcessStartInfo start = new ProcessStartInfo() { FileName = "c:\\Program Files (x86)\\IrfanView\\i_view32.exe", Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+                string args = "\"" + file + "\" /tifc=4 /convert=\"" + Path.Combine(dir, "g4out", filename) + "\"";
+                ProcessStartInfo start = new ProcessStartInfo() { FileName = IVIEW, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
                 using (Process process = new Process())
                 {
 
@@ -186,13 +193,13 @@ namespace _05_AddMeta
         {
             // Only the top-level .tif files in each work folder are used, so the TIFFs in g4out
             // are not included.
-            string[] dirs = Directory.GetDirectories("G:\\Retro-Work\\Manual\\New folder\\work\\");
+            string[] dirs = Directory.GetDirectories(Path.Combine(RETRO_WORK, "Manual", "New folder", "work"));
 
            
             // Process the list of directores found in the directory.
             foreach (string dir in dirs)
             {
-                string gout = dir + "\\pdf";
+                string gout = Path.Combine(dir, "pdf");
                 if (!Directory.Exists(gout))
                 {
                     DirectoryInfo di_out = Directory.CreateDirectory(gout);
@@ -211,8 +218,8 @@ namespace _05_AddMeta
                 string filename = Path.GetFileName(file);
                 // The output keeps the ".tif" and adds ".pdf", so "_0001.tif" becomes
                 // "_0001.tif.pdf".
-                string args = "\"" +file + "\" \"" + dir + "\\pdf\\" + filename + ".pdf\"";
-                ProcessStartInfo start = new ProcessStartInfo() { FileName = "C:\\Program Files\\ImageMagick-6.9.3-Q16\\convert.exe", Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+                string args = "\"" +file + "\" \"" + Path.Combine(dir, "pdf", filename + ".pdf") + "\"";
+                ProcessStartInfo start = new ProcessStartInfo() { FileName = CONVERT, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
                 using (Process process = new Process())
                 {
 
@@ -231,8 +238,8 @@ namespace _05_AddMeta
             // The credits PDF is listed after the wildcard, so it becomes the last page. The page
             // order comes from how pdftk expands the wildcard, and the per-page names keep the
             // Ghostscript "_%04d" numbering, for example "_0007.tif.pdf".
-            string args2 = "\"" + dir + "\\pdf\\*.pdf\" G:\\Retro-Work\\brought_to_you_by_[PAGEKEEPER].pdf cat output \"" + dir + "\\..\\" + outname + ".pdf\"";
-            ProcessStartInfo start2 = new ProcessStartInfo() { FileName = "C:\\Program Files (x86)\\PDFtk Server\\bin\\pdftk.exe", Arguments= args2, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+            string args2 = "\"" + Path.Combine(dir, "pdf", "*.pdf") + "\" " + Path.Combine(RETRO_WORK, "brought_to_you_by_[PAGEKEEPER].pdf") + " cat output \"" + Path.Combine(dir, "..", outname + ".pdf") + "\"";
+            ProcessStartInfo start2 = new ProcessStartInfo() { FileName = PDFTK, Arguments= args2, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
             using (Process process = new Process())
             {
                 process.StartInfo = start2;
@@ -248,8 +255,9 @@ namespace _05_AddMeta
         /// <summary>
         /// This scans subfolders, not files, so each torrent covers one whole folder.
         /// </summary>
-        private static void create_torrent(string dir = "G:\\Retro-Work\\Manual\\New folder\\ToTorrent")
+        private static void create_torrent(string dir = null)
         {
+            dir = dir ?? Path.Combine(RETRO_WORK, "Manual", "New folder", "ToTorrent");
             string comment = "\"From the archives of http://scanarchive.example\"";
             string[] files = Directory.GetDirectories(dir);
             //create the torrent, so it will note be needed to redownload all pdf's each time they change.
@@ -260,8 +268,8 @@ namespace _05_AddMeta
                 string filename = Path.GetFileNameWithoutExtension(file);
                 // The comment string already carries its own quotes, so spaces in it stay in one
                 // argument.
-                string args = "-p -c "+comment+" -t udp://tracker.scanarchive.example:6969 -o \"" + dir + "\\" + filename + ".torrent\" \"" + file +"\"";
-                ProcessStartInfo start = new ProcessStartInfo() { FileName = "C:\\Program Files\\Transmission\\transmission-create.exe", Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
+                string args = "-p -c "+comment+" -t udp://tracker.scanarchive.example:6969 -o \"" + Path.Combine(dir, filename + ".torrent") + "\" \"" + file +"\"";
+                ProcessStartInfo start = new ProcessStartInfo() { FileName = TRANSMISSION_CREATE, Arguments = args, UseShellExecute = false, CreateNoWindow = true, RedirectStandardError = true, RedirectStandardOutput = true };
                 using (Process process = new Process())
                 {
 
