@@ -29,27 +29,30 @@ public class ProgramTests : IDisposable
     static string FindRoot(string dir) =>
         File.Exists(Path.Combine(dir, "src", "05_AddMeta.csproj")) ? dir : FindRoot(Path.GetDirectoryName(dir.TrimEnd('/'))!);
 
-    static string Run(string file, params string[] args)
+    static string Run(string file, params string[] args) => Run(new ProcessStartInfo(file, args));
+
+    static string Run(ProcessStartInfo start)
     {
-        var start = new ProcessStartInfo(file, args) { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
+        start.RedirectStandardInput = start.RedirectStandardOutput = start.RedirectStandardError = true;
         using var process = Process.Start(start)!;
         process.StandardInput.Close();
         var errors = process.StandardError.ReadToEndAsync();
         string output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        Assert.True(process.ExitCode == 0, $"{file} {string.Join(" ", args)}: {output}{errors.Result}");
+        Assert.True(process.ExitCode == 0, $"{start.FileName} {string.Join(" ", start.ArgumentList)}: {output}{errors.Result}");
         return output;
     }
 
     string Start(params string[] args)
     {
-        var settings = new Dictionary<string, string>
-        {
-            ["RETRO_WORK"] = work, ["PDFTK"] = Path.Combine(Root, "stubs", "pdftk"), ["GS"] = "gs",
-            ["IVIEW"] = Path.Combine(Root, "stubs", "i_view32"), ["CONVERT"] = "convert", ["TRANSMISSION_CREATE"] = "transmission-create",
-        };
-        foreach (var setting in settings) Environment.SetEnvironmentVariable(setting.Key, setting.Value);
-        return Run("mono", [Exe, .. args]);
+        var start = new ProcessStartInfo("mono", [Exe, .. args]);
+        start.Environment["RETRO_WORK"] = work;
+        start.Environment["PDFTK"] = Path.Combine(Root, "stubs", "pdftk");
+        start.Environment["GS"] = "gs";
+        start.Environment["IVIEW"] = Path.Combine(Root, "stubs", "i_view32");
+        start.Environment["CONVERT"] = "convert";
+        start.Environment["TRANSMISSION_CREATE"] = "transmission-create";
+        return Run(start);
     }
 
     static string[] PageSizes(string pdf) =>
