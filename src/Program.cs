@@ -51,9 +51,11 @@ namespace _05_AddMeta
                     Console.WriteLine(sOut);
                 }
             }
-            // This runs after the argument loop on every start, with or without arguments, so the
-            // PDF-Extract folder is always processed, even after another switch has already run.
-            extract_pages_from_pdfs();
+            // A start with no switch runs the extract pass; with switches, only -extract runs it.
+            if (args.Length == 0)
+            {
+                extract_pages_from_pdfs();
+            }
 
             Console.WriteLine("Jobs done...");
             Console.ReadKey();
@@ -116,8 +118,8 @@ namespace _05_AddMeta
                 // occurrence. "book_recognized.pdf" becomes "book.pdf" in ToTorrent.
                 string filename = Path.GetFileNameWithoutExtension(file.Replace("_recognized", ""));
 
-                string outdir = Path.Combine(RETRO_WORK, "Manual", "New folder", "ToTorrent");
-                add_meta_to_file(file, Path.Combine(outdir, filename + ".pdf"));
+                string outdir = Path.Combine(RETRO_WORK, "Manual", "New folder", "ToTorrent") + Path.DirectorySeparatorChar;
+                add_meta_to_file(file, outdir + filename + ".pdf");
             });
         }
 
@@ -128,17 +130,17 @@ namespace _05_AddMeta
             // Process the list of files found in the directory.
             Parallel.ForEach(files, (file) =>
             {
-                string outdir = Path.Combine(RETRO_WORK, "Manual", "PDF-Extract");
+                string outdir = Path.Combine(RETRO_WORK, "Manual", "PDF-Extract") + Path.DirectorySeparatorChar;
                 string filename = Path.GetFileNameWithoutExtension(file);
 
                 // Existing folders are reused, and files with the same page numbers are
                 // overwritten.
                 if (!Directory.Exists(Path.Combine(outdir, filename)))
                 {
-                    DirectoryInfo di_out = Directory.CreateDirectory(Path.Combine(outdir, filename));
+                    DirectoryInfo di_out = Directory.CreateDirectory(outdir + filename);
                 }
 
-                extract_images_from_pdf(file, Path.Combine(outdir, filename));
+                extract_images_from_pdf(file, outdir + filename);
             });
         }
 
@@ -263,9 +265,9 @@ namespace _05_AddMeta
             //create the torrent, so it will note be needed to redownload all pdf's each time they change.
             Parallel.ForEach(files, (file) =>
             {
-                // Because the path is a folder, GetFileNameWithoutExtension drops anything after a
+                // Because the path is a folder, GetFileName keeps its whole name, even a part after a
                 // dot in the folder name.
-                string filename = Path.GetFileNameWithoutExtension(file);
+                string filename = Path.GetFileName(file);
                 // The comment string already carries its own quotes, so spaces in it stay in one
                 // argument.
                 string args = "-p -c "+comment+" -t udp://tracker.scanarchive.example:6969 -o \"" + Path.Combine(dir, filename + ".torrent") + "\" \"" + file +"\"";

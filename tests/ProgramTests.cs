@@ -69,7 +69,7 @@ public class ProgramTests : IDisposable
     }
 
     [Fact]
-    public void SwitchInTheWrongCasePrintsTheBannerAloneAndRunsOnlyTheExtractPass()
+    public void SwitchInTheWrongCasePrintsTheBannerAloneAndRunsNoJob()
     {
         Run("convert", "-size", "36x36", "xc:white", Path.Combine(Extract, "one.pdf"));
         Run("convert", "-size", "10x10", "xc:gray", Path.Combine(Book, "_0001.tif"));
@@ -79,17 +79,19 @@ public class ProgramTests : IDisposable
 
         Assert.Contains(Banner, output);
         Assert.DoesNotContain("Version", output);
-        Assert.True(File.Exists(Path.Combine(Extract, "one", "_0001.tif")));
+        Assert.False(Directory.Exists(Path.Combine(Extract, "one")));
         Assert.False(Directory.Exists(Path.Combine(Book, "g4out")));
         Assert.False(File.Exists(Path.Combine(ToTorrent, "set.torrent")));
     }
 
-    [Fact]
-    public void StartExtractsEachPdfInto600DpiTiffPages()
+    [Theory]
+    [InlineData]
+    [InlineData("-extract")]
+    public void StartOrExtractTurnsEachPdfInto600DpiTiffPages(params string[] args)
     {
         Run("convert", "-size", "36x36", "xc:white", "xc:black", Path.Combine(Extract, "two.pdf"));
 
-        Start();
+        Start(args);
 
         string pages = Path.Combine(Extract, "two");
         Assert.Equal(["_0001.tif", "_0002.tif"], Directory.GetFiles(pages).Select(Path.GetFileName).Order());
