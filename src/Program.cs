@@ -135,7 +135,7 @@ namespace _05_AddMeta
 
                 // Existing folders are reused, and files with the same page numbers are
                 // overwritten.
-                if (!Directory.Exists(Path.Combine(outdir, filename)))
+                if (!Directory.Exists(outdir + filename))
                 {
                     DirectoryInfo di_out = Directory.CreateDirectory(outdir + filename);
                 }
